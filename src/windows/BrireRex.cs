@@ -148,4 +148,8 @@ namespace BrireRex {
             Work("Revoking device access…",delegate(){return Request(config.server,"/api/agent/unpair",new Dictionary<string,string>(),config.token);},delegate(object o){config=null;if(File.Exists(ConfigPath))File.Delete(ConfigPath);UpdatePairLabel();WriteLog("Device disconnected.");});
         }
     }
+
+    class Snapshot{public string os,collectedAt,action,spooler;public List<PrinterRecord> printers=new List<PrinterRecord>();public List<string> errors=new List<string>();}
+    class PrinterRecord{public string name,driver,port,status;public int? jobs;}
+    class PairConfig{public string server,deviceId,token;}
 }
