@@ -20,7 +20,7 @@ namespace BrireRex.Tests {
         }
 
         [Fact]
-        public void ScanReportsTheQueuesCupsHolds(){
+        public void ScanReportsTheQueuesCupsHolds_AndARefusingQueueAsOffline(){
             StoppedQueueWithTwoJobs();
             using(Form form=NewForm()){
                 Click(form,"Scan printers");
@@ -29,6 +29,9 @@ namespace BrireRex.Tests {
                 Assert.Equal("2",row.SubItems[2].Text);
                 Assert.Equal("cups-pdf:/",row.SubItems[4].Text);
                 Assert.Contains("Spooler: Running.",Log(form));
+
+                Sh("cupsreject BrireRexTest");Click(form,"Scan printers");
+                Assert.Equal("Offline mode enabled",Row(form,"BrireRexTest").SubItems[1].Text);
             }
         }
 
