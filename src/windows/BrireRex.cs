@@ -83,8 +83,8 @@ namespace BrireRex {
             PrinterRecord p=Selected();if(p==null)return;
             if(MessageBox.Show("Cancel ALL pending jobs in '"+p.name+"'?\r\n\r\nThis may include other users' jobs on a shared queue. Cancelled jobs cannot be restored; documents must be sent again. Only continue if authorized to manage this queue.","Confirm queue cancellation",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
             Work("Requesting queue cancellation…",()=>{
-                IntPtr h;PrinterDefaults d=new PrinterDefaults{desiredAccess=4};if(!OpenPrinter(p.name,out h,ref d))throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-                try{if(!SetPrinter(h,0,IntPtr.Zero,3))throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());}finally{ClosePrinter(h);}
+                IntPtr h;PrinterDefaults d=new PrinterDefaults{desiredAccess=4};if(!OpenPrinter(p.name,out h,ref d))throw new Win32Exception(Marshal.GetLastWin32Error());
+                try{if(!SetPrinter(h,0,IntPtr.Zero,3))throw new Win32Exception(Marshal.GetLastWin32Error());}finally{ClosePrinter(h);}
                 return Collect("Queue purge requested locally for "+p.name+"; verify remaining jobs and resend documents");
             },delegate(object o){snapshot=(Snapshot)o;RenderSnapshot();});
         }
